@@ -67,4 +67,4 @@ internal sealed record DownloadedMaterial(
 
 internal sealed record MaterialPreview(byte[] Content, string Extension);
 
-internal sealed record BrowserMediaContent(byte[] Content, string ContentType, string FileName);
+internal sealed record BrowserMediaContent(byte[] Content, string ContentType, string? FileName);
