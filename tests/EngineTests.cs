@@ -65,7 +65,7 @@ public class EngineIntegrityTests
     public void VerifyPassesAsBuiltAndRefusesAChangedOrMissingFile()
     {
         EngineIntegrity.Verify(BuiltEngine);
-        var copy = Directory.CreateTempSubdirectory("workskin-engine-").FullName;
+        var copy = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "engine-copy")).FullName;
         foreach (var file in Directory.GetFiles(BuiltEngine)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
         File.AppendAllText(Path.Combine(copy, "engine.js"), "\n");
         Assert.Contains("engine.js", Assert.Throws<InvalidDataException>(() => EngineIntegrity.Verify(copy)).Message);
@@ -78,11 +78,14 @@ public class EngineIntegrityTests
     public void VerifyRefusesAManifestPathThatLeavesTheRoot()
     {
         // A copy of this assembly whose embedded manifest names a file above the engine folder.
-        var tampered = Path.Combine(Directory.CreateTempSubdirectory("workskin-manifest-").FullName, "tampered.dll");
+        var tampered = Path.Combine(TestEnvironment.Home, "tampered.dll");
         using (var module = ModuleDefinition.ReadModule(typeof(EngineIntegrity).Assembly.Location))
         {
             var manifest = module.Resources.Single(resource => resource.Name == "WorkSkin.Windows.EngineIntegrityManifest.json");
             module.Resources.Remove(manifest);
+            // Without the module initializer, so that loading the copy does not set up the tests again.
+            var moduleType = module.Types.Single(type => type.Name == "<Module>");
+            moduleType.Methods.Remove(moduleType.Methods.Single(method => method.IsConstructor && method.IsStatic));
             module.Resources.Add(new EmbeddedResource(manifest.Name, Mono.Cecil.ManifestResourceAttributes.Public,
                 """{"algorithm":"SHA256","files":{"../engine.js":"00"}}"""u8.ToArray()));
             module.Write(tampered);
@@ -99,7 +102,7 @@ public class PackagedApplicationTests
     [Fact]
     public void ResolveIdReadsTheNearestManifest()
     {
-        var package = Directory.CreateTempSubdirectory("workskin-package-").CreateSubdirectory("Vendor.WorkBuddy_1.4.0.0_x64__8wekyb3d8bbwe").FullName;
+        var package = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "Vendor.WorkBuddy_1.4.0.0_x64__8wekyb3d8bbwe")).FullName;
         Directory.CreateDirectory(Path.Combine(package, "app"));
         File.WriteAllText(Path.Combine(package, "AppxManifest.xml"), """
             <Package xmlns="http://schemas.microsoft.com/appx/manifest/foundation/windows10">
