@@ -35,7 +35,7 @@ internal static class ClientErrorReporter
                 _pendingPath = Path.Combine(AppPaths.DataRoot, "pending-client-errors.json");
                 // Any trailing slash on the base URL is trimmed, so both "…/workskin" and
                 // "…/workskin/" produce "…/workskin/client-errors".
-                _endpoint = new Uri((Environment.GetEnvironmentVariable("WORKSKIN_API_BASE_URL") ?? "https://reports.example/api/workskin/").TrimEnd('/') + "/client-errors", UriKind.Absolute);
+                _endpoint = new Uri(NetworkHttp.ApiBaseUrl + "/client-errors", UriKind.Absolute);
                 _pending = LoadPending(_pendingPath);
                 _initialized = true;
             }

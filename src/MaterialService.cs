@@ -13,8 +13,6 @@ internal sealed class MaterialService
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http = NetworkHttp.Create(TimeSpan.FromSeconds(30));
     private readonly Func<string, CancellationToken, Task<BrowserMediaContent>> _browserFetch;
-    // Read the same way as ClientErrorReporter's endpoint, with any trailing slash trimmed.
-    private readonly string _apiBase = (Environment.GetEnvironmentVariable("WORKSKIN_API_BASE_URL") ?? "https://reports.example/api/workskin/").TrimEnd('/');
 
     public MaterialService(Func<string, CancellationToken, Task<BrowserMediaContent>> browserFetch)
     {
@@ -168,7 +166,7 @@ internal sealed class MaterialService
     /// </summary>
     private HttpRequestMessage ApiRequest(HttpMethod method, string route)
     {
-        var request = new HttpRequestMessage(method, _apiBase + route);
+        var request = new HttpRequestMessage(method, NetworkHttp.ApiBaseUrl + route);
         IReadOnlyDictionary<string, string> headers;
         try { headers = LicenseManager.MaterialTrackingHeaders(); }
         catch { headers = new Dictionary<string, string>(); }

@@ -28,6 +28,13 @@ static class NetworkHttp
         return http;
     }
 
+    /// <summary>
+    /// The material and report API's base from WORKSKIN_API_BASE_URL. Any trailing slash is
+    /// trimmed, so both "…/workskin" and "…/workskin/" produce the same routes.
+    /// </summary>
+    public static string ApiBaseUrl =>
+        (Environment.GetEnvironmentVariable("WORKSKIN_API_BASE_URL") ?? "https://reports.example/api/workskin/").TrimEnd('/');
+
     internal static SocketsHttpHandler CreateHandler() =>
         new()
         {
