@@ -100,6 +100,7 @@ internal static class ClientErrorReporter
         // here, and the running loop picks up items added meanwhile because it rereads the queue
         // head on each pass.
         if (Interlocked.CompareExchange(ref _uploading, 1, 0) != 0) return;
+        var released = false;
         try
         {
             while (true)
@@ -112,8 +113,10 @@ internal static class ClientErrorReporter
                     // can append or trim while a send is in progress.
                     payload = _pending.FirstOrDefault();
                     endpoint = _endpoint;
+                    // The flag is cleared before the lock is released, so a report queued right
+                    // after this empty read finds it clear and starts a flush of its own.
+                    if (payload is null || endpoint is null) { released = true; Interlocked.Exchange(ref _uploading, 0); return; }
                 }
-                if (payload is null || endpoint is null) return;
                 try
                 {
                     using var response = await Http.PostAsJsonAsync(endpoint, payload, JsonOptions);
@@ -141,7 +144,7 @@ internal static class ClientErrorReporter
         }
         finally
         {
-            Interlocked.Exchange(ref _uploading, 0);
+            if (!released) Interlocked.Exchange(ref _uploading, 0);
         }
     }
 

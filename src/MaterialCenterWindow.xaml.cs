@@ -22,6 +22,10 @@ public partial class MaterialCenterWindow : Window
     private int _total;
     private bool _loaded;
     private string? _typeFilter;
+    /// <summary>
+    /// Counts material loads; a load whose fetch returns after a newer one has started shows nothing.
+    /// </summary>
+    private int _loadVersion;
     private bool _dragPressActive;
     private bool _suppressDragRelease;
 
@@ -113,6 +117,10 @@ public partial class MaterialCenterWindow : Window
     private async Task LoadCategoriesAsync()
     {
         CategoryPanel.Children.Clear();
+        // "全部" comes back checked without raising Checked, so the stored category and page
+        // follow it here.
+        _categoryId = null;
+        _page = 1;
         AddCategory("全部", null, true);
         try
         {
@@ -144,11 +152,13 @@ public partial class MaterialCenterWindow : Window
 
     private async Task LoadMaterialsAsync()
     {
+        var version = ++_loadVersion;
         CardsPanel.Children.Clear();
         StatusText.Text = "正在加载素材…";
         try
         {
             var result = await _service.FetchMaterialsAsync(_categoryId, SearchBox.Text.Trim(), _typeFilter, _page, PageSize);
+            if (version != _loadVersion) return;
             _total = result.Total;
             foreach (var item in result.List) CardsPanel.Children.Add(CreateCard(item));
             // Pad a short page with invisible placeholders so the two-column grid keeps the same
@@ -169,7 +179,7 @@ public partial class MaterialCenterWindow : Window
         }
         catch (Exception ex)
         {
-            StatusText.Text = $"加载失败：{ex.Message}";
+            if (version == _loadVersion) StatusText.Text = $"加载失败：{ex.Message}";
             Log.Error("素材中心加载失败", ex);
         }
     }

@@ -28,7 +28,8 @@ public partial class MusicRelaxWindow : Window
     // ---------- 运行态 ----------
     private readonly MediaPlayer _player = new();
     /// <summary>
-    /// Null until the first successful open; only set after the file-exists check passes.
+    /// Null until the first open; only set after the file-exists check passes, and cleared when
+    /// the media fails.
     /// </summary>
     private RelaxMusicItem? _current;
     /// <summary>
@@ -93,8 +94,10 @@ public partial class MusicRelaxWindow : Window
         _player.MediaEnded += (_, _) => RestartCurrent();
         _player.MediaFailed += (_, args) =>
         {
-            // Cleared before the dialog so the re-rendered cards show the play icon again.
+            // Cleared before the dialog so the re-rendered cards show the play icon again, and a
+            // second click on the failed track opens its file anew instead of resuming it.
             _playing = false;
+            _current = null;
             var message = "播放失败：" + (args.ErrorException?.Message ?? "无法读取音频");
             Log.Error("音乐放松屋播放失败", args.ErrorException);
             MessageBox.Show(this, message, "播放失败", MessageBoxButton.OK, MessageBoxImage.Error);

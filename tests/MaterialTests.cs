@@ -164,5 +164,10 @@ public class MaterialRuleTests
             new MaterialVideoPreset("v1", longTitle[..36], "/m/v1.mp4", ""),
             new MaterialVideoPreset("v2", "B 视频", "/m/v2.mp4", "/m/v2.preview.png")
         ], MaterialPresetStore.Load());
+
+        // A preset file that cannot be read is kept, not overwritten by the next video.
+        File.WriteAllText(AppPaths.MaterialPresetsPath, "[{\"Id\":\"v1\",");
+        MaterialPresetStore.Upsert(new DownloadedMaterial(Item("video", id: "v3", title: "C"), "/m/v3.mp4", "", false));
+        Assert.Equal("[{\"Id\":\"v1\",", File.ReadAllText(AppPaths.MaterialPresetsPath));
     }
 }
