@@ -20,13 +20,13 @@ internal static class MaterialPresetStore
     {
         // Only videos become presets; images are ignored.
         if (!material.Item.IsVideo) return;
-        // Presets are keyed by item id, so downloading the same video again replaces its entry
-        // instead of adding a duplicate.
         // Unlike Load, only a missing file starts an empty list here: a file that cannot be read
         // (corrupt, or locked for a moment) is kept as it is rather than overwritten.
         List<MaterialVideoPreset> saved;
         try { saved = File.Exists(AppPaths.MaterialPresetsPath) ? JsonSerializer.Deserialize<List<MaterialVideoPreset>>(File.ReadAllText(AppPaths.MaterialPresetsPath)) ?? [] : []; }
         catch { return; }
+        // Presets are keyed by item id, so downloading the same video again replaces its entry
+        // instead of adding a duplicate.
         var presets = saved.Where(item => item.Id != material.Item.Id).ToList();
         presets.Add(new MaterialVideoPreset(
             material.Item.Id,
