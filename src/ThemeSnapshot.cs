@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace WorkSkin.Windows;
 
 /// <summary>
-/// theme.json을 한 번에 파싱해 화면 전역의 테마 상태를 채운다.
-/// 파일 읽기와 설정 값 해석을 한 곳으로 모아 화면별 코드를 단순하게 유지한다.
+/// Parses theme.json once into the theme state that every window reads. Reading the file and
+/// interpreting its values stay in one place, so the windows' own code stays simple.
 /// </summary>
 internal sealed record ThemeSnapshot(
     string Name,
@@ -77,7 +77,7 @@ internal sealed record ThemeSnapshot(
     }
 
     /// <summary>
-    /// 여러 테마 설정을 한 번의 디스크 쓰기로 저장한다.
+    /// Saves several theme settings with a single write to disk.
     /// </summary>
     public static void SetMany(IReadOnlyDictionary<string, object> changes)
     {
