@@ -20,7 +20,7 @@ public partial class BackgroundAdjustmentWindow : Window
     private bool _closing;
     private bool _hasUncommittedChanges;
     private string _selectedTextColor = "auto";
-    private BackgroundAdjustmentSettings _committedSettings = null!;
+    private BackgroundAdjustmentSettings _committedSettings;
     private BackgroundAdjustmentSettings? _pendingPreview;
     private Exception? _lastPreviewError;
     private Task _previewLoopTask = Task.CompletedTask;

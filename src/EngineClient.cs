@@ -145,7 +145,7 @@ internal sealed class EngineClient : IDisposable
                 lock (_processLock) _processes.Remove(process);
             }
         }
-        finally { process?.Dispose(); }
+        finally { process.Dispose(); }
     }
 
     /// <summary>

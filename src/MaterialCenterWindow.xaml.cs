@@ -187,7 +187,7 @@ public partial class MaterialCenterWindow : Window
     private Border CreateCard(MaterialItem item)
     {
         var grid = new Grid { Background = new SolidColorBrush(Color.FromRgb(40, 42, 49)), ClipToBounds = true };
-        var image = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.UniformToFill };
+        var image = new Image { Stretch = Stretch.UniformToFill };
         // Previews load fire-and-forget so cards appear at once. Failures are only logged and
         // leave the image blank.
         if (!string.IsNullOrWhiteSpace(item.PreviewUrl)) _ = LoadPreviewAsync(image, item);
@@ -235,8 +235,7 @@ public partial class MaterialCenterWindow : Window
             grid.Children.Add(jumpButton);
         }
 
-        var card = new Border { Child = grid, Height = 184, Margin = new Thickness(0, 0, 12, 14), Background = grid.Background, CornerRadius = new CornerRadius(10), ClipToBounds = true, Cursor = Cursors.Hand };
-        return card;
+        return new Border { Child = grid, Height = 184, Margin = new Thickness(0, 0, 12, 14), Background = grid.Background, CornerRadius = new CornerRadius(10), ClipToBounds = true, Cursor = Cursors.Hand };
     }
 
     private void Jump_Click(object sender, RoutedEventArgs e)
@@ -251,7 +250,7 @@ public partial class MaterialCenterWindow : Window
         catch (Exception ex) { Log.Error($"打开素材跳转地址失败：url={url}", ex); StatusText.Text = $"打开跳转失败：{ex.Message}"; }
     }
 
-    private async Task LoadPreviewAsync(System.Windows.Controls.Image image, MaterialItem item)
+    private async Task LoadPreviewAsync(Image image, MaterialItem item)
     {
         try
         {

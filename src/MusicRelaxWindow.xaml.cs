@@ -169,7 +169,7 @@ public partial class MusicRelaxWindow : Window
             MusicGrid.Children.Add(new TextBlock
             {
                 Text = "没有找到匹配的音乐", Foreground = Brushes.Gray, FontSize = 15,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 36, 0, 0)
             });
     }
@@ -199,7 +199,7 @@ public partial class MusicRelaxWindow : Window
         {
             Content = item.Name, Tag = item, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
             Foreground = Brushes.White, FontSize = 17, FontWeight = FontWeights.Bold,
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
             Cursor = System.Windows.Input.Cursors.Hand, Padding = new Thickness(0)
         };
         title.Click += Track_Click;
